@@ -98,6 +98,7 @@ namespace RCFserver
 
             // Metadata
             copy.SESSION_ID = this.SESSION_ID;
+            copy.Invisible = this.Invisible;
             copy.protocol = this.protocol;
             copy.lastRecvdCommand = this.lastRecvdCommand;
             copy.Name = this.Name;

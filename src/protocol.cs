@@ -1024,7 +1024,7 @@ namespace RCFserver
         public static string ElementAt(string data, int key)
         {
             int i = 0;
-            int ppos = 0;
+            int ppos = -2;
             string tr = "";
             if (!data.EndsWith("::"))
                 data += "::";

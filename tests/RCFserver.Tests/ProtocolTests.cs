@@ -77,7 +77,8 @@ namespace RCFserver.Tests
         }
 
         [Theory]
-        [InlineData("Mode::USB", 0, "Mode")]
+        [InlineData("a::b::c", 1, "b")]
+        [InlineData("a::b", 0, "a")]
         [InlineData("Mode::USB", 1, "USB")]
         [InlineData("Mode", 0, "Mode")]
         public void ElementAtGivesTheNumberedField(string data, int key, string expected)

@@ -67,6 +67,10 @@ namespace RCFserver.Tests
             StreamWriter writer;
             StreamReader listed = Connect(out writer);
             writer.WriteLine("set protocol web");
+            RadioClient hidden = new RadioClient(null, null);
+            hidden.Name = "hidden";
+            hidden.Invisible = true;
+            server.AddClient(hidden);
 
             StreamReader reader = Connect(out writer);
             writer.Write("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n");
