@@ -130,7 +130,7 @@ namespace RCFserver
                         Send(client, "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + Encoding.UTF8.GetByteCount(json) + "\r\nConnection: close\r\n\r\n" + json);
                         return false;
                     case Protocol.Action.get_dxspots:
-                        string[] args = Protocol.GetData(command).Split(' ');
+                        string[] args = Protocol.GetData(command.ToLower()).Split(' ');
                         DXSummit.GetSpots((DXSummit.SpotRange)Int32.Parse(args[0]), Int32.Parse(args[1]), client);
                         break;
                     case Protocol.Action.protocol:
