@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Xunit;
 
 namespace RCFserver.Tests
@@ -7,12 +6,6 @@ namespace RCFserver.Tests
     public class AuthTests
     {
         private Station station = new Station();
-
-        private string Column(string sql)
-        {
-            SortedDictionary<int, string[]> rows = station.Db.Select(sql, "users", "name='bob'");
-            return rows[0][0];
-        }
 
         [Fact]
         public void BansOfANameAndAnIpHoldUntilTheyExpire()
@@ -27,7 +20,7 @@ namespace RCFserver.Tests
 
             station.Sql("UPDATE users SET banned_until='2000-01-01 00:00'");
             Assert.Null(station.Check(bob, "get id"));
-            Assert.Equal("0", Column("banned"));
+            Assert.Equal("0", station.Db.Select("banned", "users", "name='bob'")[0][0]);
 
             RadioClient guest = station.Join("Guest");
             station.Sql("INSERT INTO ips (ip, banned) VALUES ('127.0.0.2', '1')");

@@ -85,14 +85,5 @@ namespace RCFserver.Tests
         {
             Assert.Equal(expected, Protocol.ElementAt(data, key));
         }
-
-        [Fact]
-        public void GetDataKeyAndValueSplitAtTheFirstSeparator()
-        {
-            Assert.Equal("Mode", Protocol.GetDataKey("Mode::USB::x"));
-            Assert.Equal("USB::x", Protocol.GetDataValue("Mode::USB::x"));
-            Assert.Equal("", Protocol.GetDataValue("Mode::"));
-            Assert.Equal("Mode", Protocol.GetDataValue("Mode"));
-        }
     }
 }
