@@ -86,13 +86,13 @@ namespace RCFserver
                     // and a tx code, such as "k3term::jh10jh0e", is therefore classed as admin.
                     return CommandType.admin;
                 }
-                else if (StringContainsItemFromStringArray(AllowedK3TermCmds, command))
-                {
-                    return CommandType.allow;
-                }
                 else if (StringContainsItemFromStringArray(TXK3TermCmds, command))
                 {
                     return CommandType.tx;
+                }
+                else if (StringContainsItemFromStringArray(AllowedK3TermCmds, command))
+                {
+                    return CommandType.allow;
                 }
                 else // Not Admin level, not allowed level, not TX
                     return CommandType.write; 
@@ -196,6 +196,11 @@ namespace RCFserver
             else if (command.StartsWith("post::chat::/free"))
             {
                 // Place Radio in RX
+                return CommandType.tx;
+            }
+            else if (command.StartsWith("post::chat::/open"))
+            {
+                // Remote Open
                 return CommandType.tx;
             }
             else if (command.StartsWith("post::chat::/approvetx"))
@@ -479,12 +484,12 @@ namespace RCFserver
                 // Hide in chat window
                 return Action.admin_invisible;
             }
-            else if (command.StartsWith("post::chat::/restartpc "))
+            else if (command.StartsWith("post::chat::/restartpc"))
             {
                 // Restart PC
                 return Action.restartPC;
             }
-            else if (command.StartsWith("post::chat::/shutdownpc "))
+            else if (command.StartsWith("post::chat::/shutdownpc"))
             {
                 // Shutdown PC
                 return Action.shutdownPC;
@@ -801,10 +806,12 @@ namespace RCFserver
             {
                 return command.Substring("post::chat::/dcuser ".Length).Trim(new char[] { '\r', '\n', '\t' });
             }
+            else if (command.StartsWith("post::chat::/restartpc"))
+            {
+                return command.Substring("post::chat::/restartpc".Length).Trim(new char[] { '\r', '\n', '\t' });
+            }
             else if (command.StartsWith("post::chat::/restart"))
             {
-                // This also matches "/restartpc ..." and returns its remaining text, for example
-                // "pc now" from "post::chat::/restartpc now".
                 return command.Substring("post::chat::/restart".Length).Trim(new char[] { '\r', '\n', '\t' });
             }
             else if (command.StartsWith("post::chat::/savemem "))
