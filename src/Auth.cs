@@ -29,9 +29,10 @@ namespace RCFserver
         public static readonly string[] whiteListedRawCommandsRegEx = new String[] { @"(^#[A-Z].*;)", @"(^[YZ][B-Z][2-9];$)", @"(^[YZ][B-Z2-9];$)", @"(^[YZ];$)", @"^J[THLR]([0-9A-Z]{2,})", @"^W(.*)", @"(^RRR;$)" };
 
         /// <summary>
-        /// Shared by every Is* lookup below. The lock covers only the assignment, and the value is
-        /// read after the lock is released, so concurrent callers can see each other's result.
+        /// Used by every Is* lookup below. Each thread has its own, so concurrent callers never see
+        /// each other's result.
         /// </summary>
+        [ThreadStatic]
         private static SortedDictionary<int, String[]> res;
         private static object resLock = new object();
 
@@ -852,10 +853,10 @@ namespace RCFserver
                 }
 
                 // Event is current or yet to come...
-                if (dt >= DateTime.Now)
+                if (dt > DateTime.Now.AddMinutes(-1))
                 {
-                    // Only an event starting within the current minute blocks the radio. Because
-                    // of the check above, it must also be now or later within that minute.
+                    // Only an event starting within the current minute blocks the radio, before
+                    // and after its start time alike.
                     if (dt.Date == DateTime.Now.Date && dt.Hour == DateTime.Now.Hour && dt.Minute == DateTime.Now.Minute)
                     {
                         Console.WriteLine("One Time Event in Use.");

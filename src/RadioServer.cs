@@ -13,8 +13,8 @@ namespace RCFserver
     /// <summary>
     /// Accepts radio clients, checks each line they send with Auth.CanUseCommand and runs the
     /// allowed ones. Commands are handled one at a time under handleClientLock, since Auth's
-    /// lookups share one static result. The client list is also the wait-to-tune line: the client
-    /// at its front is the tuner.
+    /// checks change the server's and the clients' state. The client list is also the wait-to-tune
+    /// line: the client at its front is the tuner.
     /// </summary>
     public class RadioServer
     {

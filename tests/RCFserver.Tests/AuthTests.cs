@@ -235,8 +235,11 @@ namespace RCFserver.Tests
             station.Sql("INSERT INTO events VALUES ('contest', '" + later + "'), ('empty', NULL)");
             Assert.Null(station.Check(bob, "post::frequency::14.2"));
 
-            string thisMinute = now.ToString("yyyy-MM-dd HH:mm") + ":59.999";
-            station.Sql("INSERT INTO events VALUES ('net', '" + thisMinute + "')");
+            // Started at the top of this minute, so already running.
+            station.Sql("INSERT INTO events VALUES ('net', '" + now.ToString("yyyy-MM-dd HH:mm") + ":00')");
+            Assert.NotNull(station.Check(bob, "post::frequency::14.2"));
+
+            station.Sql("UPDATE events SET start_time='" + now.ToString("yyyy-MM-dd HH:mm") + ":59.999' WHERE name='net'");
             Assert.NotNull(station.Check(bob, "post::frequency::14.2"));
         }
 
