@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 using System.Net;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -23,8 +24,8 @@ namespace RCFserver
         public string ToCSV()
         {
             // Commas inside text fields become semicolons so the six output fields stay separable.
-            // Frequency and Date are formatted with the current culture.
-            return Spotter.Replace(",", ";") + "," + Spotted.Replace(",", ";") + "," + Frequency.ToString() + "," + Notes.Replace(",", ";") + "," + Country.Replace(",", ";") + "," + Date.ToString();
+            // Frequency is formatted with the invariant culture, and Date with the current one.
+            return Spotter.Replace(",", ";") + "," + Spotted.Replace(",", ";") + "," + Frequency.ToString(CultureInfo.InvariantCulture) + "," + Notes.Replace(",", ";") + "," + Country.Replace(",", ";") + "," + Date.ToString();
         }
     }
 
@@ -170,9 +171,9 @@ namespace RCFserver
                     {
                         spot.Spotter = row.Remove(13).Trim();
                         spot.Spotted = row.Remove(0, 23).Remove(13).Trim();
-                        // Double.Parse follows the current culture, so the listed decimal
-                        // separator must match it.
-                        spot.Frequency = Double.Parse(row.Remove(0, 13).Remove(10).Trim());
+                        // The listing writes a point for the decimal separator, whatever the
+                        // server's culture.
+                        spot.Frequency = Double.Parse(row.Remove(0, 13).Remove(10).Trim(), CultureInfo.InvariantCulture);
                         spot.Notes = row.Remove(0, 36).Remove(35).Trim();
                         string unparsed_date = row.Remove(0, 71).Remove(14).Trim();
                         // The first four characters are HHMM. For example, "1234" gives 12 h 34

@@ -303,6 +303,7 @@ namespace RCFserver
 
                 DateTime start_time = DateTime.Now;
                 TimeSpan to = TimeSpan.FromSeconds(3);
+                ns.ReadTimeout = (int)to.TotalMilliseconds;
                 bool go_on = true;
                 int x = 0;
                 int i = 0;
@@ -314,8 +315,8 @@ namespace RCFserver
                 while (input != 62) //doesn't wait for ending null byte
                 {
 
-                    // Checked before each read. A read that is already blocking is not
-                    // interrupted.
+                    // Checked before each read. A read that blocks gives up after the same
+                    // timeout, through the catch below.
                     if (DateTime.Now - start_time > to) //timeout on bad clients. don't wait on them - drop the client
                     {
                         OnError("Policy Request timeout from " + ep + ".");

@@ -5,7 +5,7 @@ namespace RCFserver
 {
     /// <summary>
     /// JSON is built by string concatenation, and values are inserted as given. Only the profile
-    /// name, welcome and popup are URI-escaped.
+    /// name, welcome and popup are URI-escaped, and the user names JSON-escaped.
     /// </summary>
     class RadioJsonDataGenerator
     {
@@ -157,7 +157,7 @@ namespace RCFserver
                         if (client.protocol != "http")
                         {
                             if (i > 0) json += ",";
-                            json += "{\"name\":\"" + client.Name + "\"}";
+                            json += "{\"name\":\"" + System.Text.Json.JsonEncodedText.Encode(client.Name) + "\"}";
                             i++;
                         }
                     }

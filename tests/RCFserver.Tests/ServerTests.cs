@@ -1,8 +1,12 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
+using System.Threading;
 using Xunit;
 
 namespace RCFserver.Tests
@@ -71,6 +75,9 @@ namespace RCFserver.Tests
             hidden.Name = "hidden";
             hidden.Invisible = true;
             server.AddClient(hidden);
+            RadioClient quoted = new RadioClient(null, null);
+            quoted.Name = "Bob \"the\\ rig\"";
+            server.AddClient(quoted);
 
             StreamReader reader = Connect(out writer);
             writer.Write("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n");
@@ -79,15 +86,19 @@ namespace RCFserver.Tests
             string json = response.Substring(response.IndexOf("\r\n\r\n") + 4);
             Assert.StartsWith("{\"remote\": {\"name\":\"Demo%20Station\",", json);
             Assert.Contains("\"radio\": [{\"driver\": \"Stand-in HF transceiver\",\"frequency\": \"14.250\",", json);
-            Assert.EndsWith(",\"users\": [{\"name\":\"Guest\"}]}}", json);
+            JsonElement users = JsonDocument.Parse(json).RootElement.GetProperty("remote").GetProperty("users");
+            Assert.Equal(new string[] { "Guest", quoted.Name }, users.EnumerateArray().Select(user => user.GetProperty("name").GetString()));
         }
 
         [Fact]
         public void ThePolicyServerAnswersAPolicyRequest()
         {
+            // A client that sends nothing is dropped after its timeout, and the next one is served.
+            TcpClient silent = new TcpClient("127.0.0.1", policyPort);
+            Thread.Sleep(300);
             using (TcpClient tcp = new TcpClient("127.0.0.1", policyPort))
             {
-                tcp.ReceiveTimeout = 10000;
+                tcp.ReceiveTimeout = 15000;
                 NetworkStream stream = tcp.GetStream();
                 byte[] request = Encoding.UTF8.GetBytes("<policy-file-request/>");
                 stream.Write(request, 0, request.Length);
@@ -97,6 +108,7 @@ namespace RCFserver.Tests
                 Assert.Equal(0, b);
                 Assert.EndsWith("<allow-access-from domain=\"*\" to-ports=\"4502-4534\" /></cross-domain-policy>", Encoding.UTF8.GetString(policy.ToArray()));
             }
+            silent.Close();
         }
 
         [Fact]
@@ -117,6 +129,8 @@ namespace RCFserver.Tests
             }, null);
             IWebProxy proxy = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + sitePort);
+            // A culture whose point is the group separator, as the listing's decimal point.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             try
             {
                 StreamWriter writer;
@@ -129,6 +143,7 @@ namespace RCFserver.Tests
             finally
             {
                 WebRequest.DefaultWebProxy = proxy;
+                CultureInfo.DefaultThreadCurrentCulture = null;
                 site.Close();
             }
         }
