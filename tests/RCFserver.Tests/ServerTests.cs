@@ -87,7 +87,8 @@ namespace RCFserver.Tests
             Assert.StartsWith("{\"remote\": {\"name\":\"Demo%20Station\",", json);
             Assert.Contains("\"radio\": [{\"driver\": \"Stand-in HF transceiver\",\"frequency\": \"14.250\",", json);
             JsonElement users = JsonDocument.Parse(json).RootElement.GetProperty("remote").GetProperty("users");
-            Assert.Equal(new string[] { "Guest", quoted.Name }, users.EnumerateArray().Select(user => user.GetProperty("name").GetString()));
+            // The listed client is added by the accept thread, so its place in the list may vary.
+            Assert.Equal(new string[] { quoted.Name, "Guest" }, users.EnumerateArray().Select(user => user.GetProperty("name").GetString()).OrderBy(name => name, StringComparer.Ordinal));
         }
 
         [Fact]
