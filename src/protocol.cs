@@ -117,7 +117,7 @@ namespace RCFserver
             {
                 // When extra_other_security is set, amp, rotator, switch and tuner commands need
                 // only write permission. Otherwise they need tx permission. The same rule is
-                // applied on lines 96, 100 and 104.
+                // applied to the rotator, switch and tuner branches below.
                 return Numeric.ToBool(ExtraOtherSecurity) ? CommandType.write : CommandType.tx;
             }
             else if (command.StartsWith("rotator::"))
@@ -144,11 +144,10 @@ namespace RCFserver
             {
                 return CommandType.write;
             }
-            else if (command.ToLower().StartsWith("post::dropdown::monitor tx::"))
+            else if (command.StartsWith("post::dropdown::monitor tx::"))
             {
                 // This must stay above the general "post::dropdown::" branch, or the Monitor TX
-                // dropdown would be classed as write. The extra ToLower is redundant, because the
-                // command is already lowercased.
+                // dropdown would be classed as write.
                 return CommandType.admin;
             }
             else if (command.StartsWith("post::dropdown::"))
@@ -634,9 +633,8 @@ namespace RCFserver
             }
             else if (command.StartsWith("post::frequency::"))
             {
-                // "post::frequencyb::" never reaches its own branch, because "post::frequency" in
-                // GetType and this check both match it first only if the text continues with "::".
-                // The "b" breaks the "::" here, so both branches stay reachable as written.
+                // "post::frequencyb::" does not match here, because its "b" comes before the "::",
+                // so it reaches its own branch below.
                 return Action.setfreq;
             }
             else if (command.StartsWith("post::frequencyb::"))
