@@ -667,7 +667,7 @@ namespace RCFserver
                                     // Estimated wait = minutes left in the current 10-minute turn
                                     // + 10 for each position ahead after the first. Example: 4
                                     // minutes left and spot 3 gives 4 + 20 = 24.
-                                    message = "(Wait To Tune) You're #" + server.GetSpotInWaitingLine(client).ToString() + " in line, please wait about " + Math.Round((new TimeSpan(0, 10, 0) - (DateTime.Now - server.GetTunerStartTime())).TotalMinutes + (Convert.ToDouble( 10 * server.GetSpotInWaitingLine(client) ) - Convert.ToDouble(10)), 3) + " minutes for your turn to tune.";
+                                    message = "(Wait To Tune) You're #" + server.GetSpotInWaitingLine(client).ToString() + " in line, please wait about " + Math.Round((new TimeSpan(0, 10, 0) - (DateTime.Now - server.GetTunerStartTime())).TotalMinutes + (10 * server.GetSpotInWaitingLine(client) - 10), 3) + " minutes for your turn to tune.";
                                     return false;
                                 }
                                 else
@@ -679,7 +679,7 @@ namespace RCFserver
 
                                     if (server.GetSpotInWaitingLine(client) > 0) // double check it wasn't the same person at the front of line
                                     {
-                                        message = "(Wait To Tune) You're #" + server.GetSpotInWaitingLine(client).ToString() + " in line, please wait about " + Math.Round((new TimeSpan(0, 10, 0) - (DateTime.Now - server.GetTunerStartTime())).TotalMinutes + (Convert.ToDouble(10 * server.GetSpotInWaitingLine(client)) - Convert.ToDouble(10)), 3) + " minutes for your turn to tune.";
+                                        message = "(Wait To Tune) You're #" + server.GetSpotInWaitingLine(client).ToString() + " in line, please wait about " + Math.Round((new TimeSpan(0, 10, 0) - (DateTime.Now - server.GetTunerStartTime())).TotalMinutes + (10 * server.GetSpotInWaitingLine(client) - 10), 3) + " minutes for your turn to tune.";
                                         return false;
                                     }
                                 }

@@ -28,7 +28,7 @@ namespace RCFserver
             EventHandler temp = Error;
 
             // If list is nulled out after we make the copy, no handlers will be called.
-            if (temp != null) temp((object)data, EventArgs.Empty);
+            if (temp != null) temp(data, EventArgs.Empty);
         }
                 
         public event EventHandler DataRecv;
@@ -40,7 +40,7 @@ namespace RCFserver
             EventHandler temp = DataRecv;
 
             // If list is nulled out after we make the copy, no handlers will be called.
-            if (temp != null) temp((object)data, EventArgs.Empty);
+            if (temp != null) temp(data, EventArgs.Empty);
         }
 
 
@@ -53,7 +53,7 @@ namespace RCFserver
             EventHandler temp = DataSent;
 
             // If list is nulled out after we make the copy, no handlers will be called.
-            if (temp != null) temp((object)data, EventArgs.Empty);
+            if (temp != null) temp(data, EventArgs.Empty);
         }
 
         public event EventHandler FloodAttempt;
@@ -62,7 +62,7 @@ namespace RCFserver
         {
             EventHandler temp = FloodAttempt;
 
-            if (temp != null) temp((object)data, EventArgs.Empty);
+            if (temp != null) temp(data, EventArgs.Empty);
         }
 
         private volatile bool isRunning = false;
