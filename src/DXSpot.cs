@@ -159,7 +159,7 @@ namespace RCFserver
             // A '\r' left by splitting on '\n' ends up at the end of the country field, which Trim
             // removes.
             string[] rows = data.Split('\n');
-            DXSpot[] ad = new DXSpot[rows.Length];
+            DXSpot[] spots = new DXSpot[rows.Length];
             int i = 0;
             foreach (string row in rows)
             {
@@ -194,7 +194,7 @@ namespace RCFserver
                     // Raised for default spots from short rows as well, and before the slot is
                     // filled.
                     if (client != null) DXSummit.OnSpot(client, spot);
-                    ad[i] = spot;
+                    spots[i] = spot;
                 }
                 catch (Exception g)
                 {
@@ -204,7 +204,7 @@ namespace RCFserver
                 i++;
             }
 
-            return ad;
+            return spots;
         }
 
 

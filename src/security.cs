@@ -145,17 +145,17 @@ namespace RCFserver
             return false;
         }
 
-        public static bool isMessage(RCF.Database db, RCF.Radio radio, string slider)
+        public static bool isMessage(RCF.Database db, RCF.Radio radio, string message)
         {
             return false;
         }
 
-        public static bool isStatus(RCF.Database db, RCF.Radio radio, string slider)
+        public static bool isStatus(RCF.Database db, RCF.Radio radio, string status)
         {
             return false;
         }
 
-        public static bool isChat(RCF.Database db, RCF.Radio radio, string slider)
+        public static bool isChat(RCF.Database db, RCF.Radio radio, string chat)
         {
             return false;
         }
